@@ -1,0 +1,8 @@
+using System;
+
+namespace Renvedor.Exceptions
+{
+    public class PremiumRequiredException : Exception
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+
+namespace Renvedor.Utilities
+{       
+    public static class BindingUtility
+    {
+        public static object GetTapGestureCommandParameterFromView(object sender)
+        {
+            var button = (View)sender;
+            var tap = (TapGestureRecognizer)button.GestureRecognizers[0];
+            return tap.CommandParameter;
+        }
+    }
+}

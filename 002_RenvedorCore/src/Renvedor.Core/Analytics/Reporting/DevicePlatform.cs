@@ -1,0 +1,8 @@
+namespace Renvedor.Core
+{
+    public enum DevicePlatform
+    {
+        iOS,
+        Android,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Renvedor.Core.Display
+{
+    public enum VisibilityResult
+    {
+        NoChange,
+        Visible,
+        Hidden
+    }
+}
