@@ -197,7 +197,7 @@ namespace Renvedor.Core.Utilities
 
         public static string StripDomainFromArticleUrl(string id)
         {
-            return id.Replace("https://medwiki.example/", string.Empty).Replace("https://www.medwiki.example/", string.Empty);
+            return id.Replace("https://medwiki.example/", string.Empty).Replace(Constants.WebsiteBaseUrl, string.Empty);
         }
     }
 }
@@ -652,7 +652,7 @@ namespace Renvedor.Core.Content
                 return Array.Empty<ArticleOfTheDay>();
             }
 
-            var url = "https://www.medwiki.example/app-api/article-of-the-day.json";
+            var url = $"{Constants.ApiBaseUrl}/article-of-the-day.json";
             using (var message = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 using (var client = new HttpClient())
@@ -756,7 +756,7 @@ namespace Renvedor.Core.Content
                 if (response.ErrorMessage == "missingtitle")
                 {
                     var html = "<p>Article not found.</p>";
-                    if (id.IndexOf("medwiki.example") > -1)
+                    if (id.IndexOf(Constants.WikiSite) > -1)
                     {
                         html += "<p><a href=\"http://navigate.html?url=" + id + "\">" + id + "</a></p>";
                     }
@@ -781,7 +781,7 @@ namespace Renvedor.Core.Content
             }
 
             var fullContent = "<div class=\"block-article-header\"><h1>" + response.Title + "</h1></div>" + response.Html;
-            var errorType = !string.IsNullOrEmpty(response.Error?.Code) ? ArticleViewErrorType.Specific : ArticleViewErrorType.None;
+            var errorType = !string.IsNullOrEmpty(response.Error?.Code) ? ArticleViewErrorType.ErrorCode : ArticleViewErrorType.None;
             return new ArticleView() { Title = response.Title, Html = fullContent, Error = errorType, ErrorDetail = response.Error?.Code };
         }
 
@@ -790,7 +790,7 @@ namespace Renvedor.Core.Content
             var oldId = id;
             id = StringUtils.StripDomainFromArticleUrl(oldId);
             id = Uri.EscapeDataString(id);
-            var url = $"https://www.medwiki.example/api.php/?action=parse&format=json&page={id}";
+            var url = $"{Constants.WikiMediaBaseUrl}/?action=parse&format=json&page={id}";
 
             using (var message = new HttpRequestMessage(HttpMethod.Get, url))
             using (var client = new HttpClient())

@@ -4,7 +4,7 @@ namespace Renvedor.Utilities
 {       
     public static class BindingUtility
     {
-        public static object GetTapGestureCommandParameterFromView(object sender)
+        public static object GetTapGestureCommandParameterFromView(this object sender)
         {
             var button = (View)sender;
             var tap = (TapGestureRecognizer)button.GestureRecognizers[0];

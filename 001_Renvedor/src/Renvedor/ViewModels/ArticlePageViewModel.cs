@@ -75,7 +75,7 @@ namespace Renvedor.ViewModels
             parameters.RemoveRange(0, 1);
             var targetUrl = string.Join("=", parameters);
 
-            if (!targetUrl.Contains("reference-wiki.example"))
+            if (!targetUrl.Contains(Core.Constants.WikiSite))
             {
                 try
                 {
@@ -110,17 +110,17 @@ namespace Renvedor.ViewModels
             handleWebViewScrollEvents = false;
 
             var visilityResult = qrWrap.IsVisible || _articleReader.IsPlaying
-                ? Core.Display.VisibilityResult.Display
+                ? Core.Display.VisibilityResult.Visible
                 : Core.Display.ScrollArticleControlsVisibilityHelper.ShouldDisplayArticleControls(scrollPosition.X, scrollPosition.Y, scrollPosition.OffsetY);
 
-            if (visilityResult == Core.Display.VisibilityResult.Display)
+            if (visilityResult == Core.Display.VisibilityResult.Visible)
             {
                 if (articleControls.TranslationY < 0)
                 {
                     await articleControls.TranslateTo(0, 0);
                 }
             }
-            else if (visilityResult == Core.Display.VisibilityResult.Hide)
+            else if (visilityResult == Core.Display.VisibilityResult.Hidden)
             {
                 var h = 0 - articleControls.Height;
 

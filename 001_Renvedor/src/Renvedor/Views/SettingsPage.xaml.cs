@@ -43,7 +43,7 @@ namespace Renvedor.Views
             if (Device.RuntimePlatform == "iOS")
             {
                 var subscriptionResult = await _inAppPurchaseService.HasPremiumSubscription(true);
-                if (subscriptionResult.Result == InAppPurchaseResultEnum.Success)
+                if (subscriptionResult.Result == PurchaseResultOutcome.Successful)
                 {
                     VoiceSettings.IsVisible = true;
 

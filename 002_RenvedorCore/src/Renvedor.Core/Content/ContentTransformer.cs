@@ -18,7 +18,7 @@ namespace Renvedor.Core.Content
     {
         private IDiagnosticService diagnosticService;
         
-        private const string BaseUrl = "https://www.medwiki.example/";
+        private static readonly string BaseUrl = Constants.WebsiteBaseUrl;
 
         public ContentTransformer(IDiagnosticService diagnosticService)
         {
@@ -55,7 +55,7 @@ namespace Renvedor.Core.Content
                         // Make relative urls absolute
                         if (!srcAttribute.StartsWith("http"))
                         {
-                            srcAttribute = "https://www.medwiki.example//" + srcAttribute.TrimStart('/');
+                            srcAttribute = BaseUrl + srcAttribute.TrimStart('/');
                         }
 
                         try
@@ -217,7 +217,7 @@ namespace Renvedor.Core.Content
                         }
                         else
                         {
-                            src = "https://www.medwiki.example/" + src.TrimStart('/');
+                            src = BaseUrl + src.TrimStart('/');
                         }
 
                         linkElement.SetAttribute("src", src);

@@ -20,7 +20,7 @@ namespace Renvedor.Features
                 throw new NewsletterSubscribeException("Enter a valid email address.");
             }
 
-            var uri = "https://www.app-backend.example/app-api/subscribe.php";
+            var uri = Core.Constants.BackendApiBaseUrl + "/subscribe.php";
             using var client = new HttpClient();
             try
             {

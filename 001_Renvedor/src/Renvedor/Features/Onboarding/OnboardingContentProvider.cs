@@ -20,7 +20,7 @@ namespace Renvedor.Features.Onboarding
                 {
                     using (var web = new WebClient())
                     {
-                        var response = await web.DownloadStringTaskAsync(new Uri("https://www.app-backend.example/app-api/onboarding.json"));
+                        var response = await web.DownloadStringTaskAsync(new Uri(Core.Constants.BackendApiBaseUrl + "/onboarding.json"));
                         return JsonSerializer.Deserialize<List<OnboardingItem>>(response);
                     }
                 }

@@ -64,19 +64,19 @@ namespace Renvedor.Views
 
             if (ContentType == "Terms")
             {
-                html = await GetContentFromApi("https://members.learning-portal.example/wp-json/wp/v2/pages/22759");
+                html = await GetContentFromApi(Core.Constants.PortalPagesUrl + "/22759");
 
                 Title = "Terms of use";
             }
             else if (ContentType == "Privacy")
             {
-                html = await GetContentFromApi("https://members.learning-portal.example/wp-json/wp/v2/pages/22762");
+                html = await GetContentFromApi(Core.Constants.PortalPagesUrl + "/22762");
 
                 Title = "Privacy policy";
             }
             else if (ContentType == "Faqs")
             {
-                html = await GetContentFromApi("https://members.learning-portal.example/wp-json/wp/v2/pages/21081");
+                html = await GetContentFromApi(Core.Constants.PortalPagesUrl + "/21081");
 
                 Title = "FAQs";
             }

@@ -111,7 +111,7 @@ namespace Renvedor.Views
 
         async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            await Shell.Current.GoToAsync(string.Format("{0}?{1}={2}", "NavigationList", nameof(NavigationListPageViewModel.Category), ((TappedEventArgs)e).Parameter));
+            await Shell.Current.GoToAsync(string.Format("{0}?{1}={2}", "NavigationList", nameof(NavigationList.Category), ((TappedEventArgs)e).Parameter));
         }
 
         protected override async void OnSizeAllocated(double width, double height)

@@ -1,0 +1,9 @@
+namespace Renvedor.Features
+{
+    public enum PromoType
+    {
+        None,
+        Html,
+        SubscribePrompt
+    }
+}
