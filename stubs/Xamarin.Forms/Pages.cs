@@ -354,7 +354,10 @@ namespace Xamarin.Forms
             }
         }
 
-        public override void Post(SendOrPostCallback d, object state) => queue.Add((d, state));
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            if (!queue.IsAddingCompleted) queue.TryAdd((d, state));
+        }
         public override void Send(SendOrPostCallback d, object state) => Invoke(() => { d(state); return 0; });
         public override SynchronizationContext CreateCopy() => this;
         public void Stop() => queue.CompleteAdding();

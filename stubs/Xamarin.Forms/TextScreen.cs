@@ -27,6 +27,7 @@ namespace Xamarin.Forms.Platform.Terminal
         public TextScreen(Func<Application> start)
         {
             Loop = new UiLoop();
+            lock (Page.Dialogs) Page.Dialogs.Clear();
             Application.MainPageChanged += OnMainPageChanged;
             App = Loop.Invoke(() =>
             {

@@ -246,7 +246,7 @@ namespace Renvedor.Core.History
 
         public void Remove(DateTime visitTime)
         {
-            var keepEntries = Get().Where(e => e.VisitTime != visitTime).ToList();
+            var keepEntries = Get().Where(e => e.VisitTime != visitTime).Reverse().ToList();
             fileService.WriteFile(HistoryFileName, string.Empty);
             foreach (var entry in keepEntries)
             {
