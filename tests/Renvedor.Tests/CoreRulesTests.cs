@@ -67,11 +67,11 @@ namespace Renvedor.Tests
             Assert.True(files.Files.ContainsKey("favs2"));
 
             var legacy = new MemoryFiles();
-            legacy.Legacy["favs"] = "[{\"title\":\"Back\",\"id\":\"https://www.medwiki.example/Back\"}]";
+            legacy.Legacy["favs"] = "[{\"title\":\"Back\",\"id\":\"" + Constants.WebsiteBaseUrl + "Back\"}]";
             legacy.Legacy["fav-Back"] = "<p>old</p>";
             var migrated = new FavouriteService(legacy, diagnostics);
             Assert.Equal("Back", migrated.Get().Single().Title);
-            Assert.Equal("<p>old</p>", migrated.GetContent("https://www.medwiki.example/Back"));
+            Assert.Equal("<p>old</p>", migrated.GetContent(Constants.WebsiteBaseUrl + "Back"));
         }
 
         [Fact]
