@@ -96,6 +96,13 @@ namespace Renvedor.Tests
             return WaitFor("| " + title);
         }
 
+        /// <summary>Follows the web view's link that stands after the text.</summary>
+        public string Link(string text)
+        {
+            var number = System.Text.RegularExpressions.Regex.Match(Screen.Render(), System.Text.RegularExpressions.Regex.Escape(text) + @" \[L(\d+)\]").Groups[1].Value;
+            return Do("link " + number);
+        }
+
         public void Dispose()
         {
             Screen.Stop();

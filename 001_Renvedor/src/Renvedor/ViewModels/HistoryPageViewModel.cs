@@ -8,7 +8,7 @@ namespace Renvedor.ViewModels
 {
     public class HistoryPageViewModel : BaseViewModel
     {
-        public ObservableCollection<HistoryEntry> HistoryEntries { get; private set; } = new ObservableCollection<HistoryEntry>();
+        public ObservableCollection<HistoryEntry> HistoryEntries { get; private set; }
 
         public bool HasHistory { get; set; }
 
