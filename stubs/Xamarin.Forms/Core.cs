@@ -301,7 +301,15 @@ namespace Xamarin.Forms
     public sealed class StreamImageSource : ImageSource
     {
         public Func<Stream> Stream { get; set; }
-        public override string ToString() => "stream";
+
+        /// <summary>What a renderer would decode: the image's kind and size.</summary>
+        public override string ToString()
+        {
+            using var stream = Stream();
+            var head = new byte[4];
+            stream.ReadExactly(head);
+            return (System.Text.Encoding.ASCII.GetString(head, 1, 3) == "PNG" ? "PNG" : "image") + $" of {stream.Length} bytes";
+        }
     }
 
     public sealed class SolidColorBrush : Element
