@@ -266,46 +266,14 @@ namespace Xamarin.Forms
         public int SelectedItemIndex { get; }
     }
 
-    public class ListView : View
+    /// <summary>A list: a row per item, made from the item template, following the collection.</summary>
+    public class ListView : Layout
     {
-        private IEnumerable itemsSource;
-        private DataTemplate itemTemplate;
-        private readonly ElementCollection<View> rows;
-
-        public ListView() { rows = new ElementCollection<View>(this); }
         public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
-        internal IList<View> Rows => rows;
-        internal override IEnumerable<Element> Kids => base.Kids.Concat(rows);
+        public new IEnumerable ItemsSource { get => base.ItemsSource; set => base.ItemsSource = value; }
+        public new DataTemplate ItemTemplate { get => base.ItemTemplate; set { base.ItemTemplate = value; MakeChildren(); } }
 
-        public DataTemplate ItemTemplate { get => itemTemplate; set { itemTemplate = value; MakeRows(); } }
-
-        public IEnumerable ItemsSource
-        {
-            get => itemsSource;
-            set
-            {
-                if (itemsSource is INotifyCollectionChanged old) old.CollectionChanged -= OnItemsChanged;
-                itemsSource = value;
-                if (value is INotifyCollectionChanged changing) changing.CollectionChanged += OnItemsChanged;
-                MakeRows();
-            }
-        }
-
-        private void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e) => MakeRows();
-
-        private void MakeRows()
-        {
-            rows.Clear();
-            if (itemTemplate == null || itemsSource == null) return;
-            foreach (var item in itemsSource.Cast<object>().ToList())
-            {
-                var view = (View)itemTemplate.CreateContent();
-                view.BindingContext = item;
-                rows.Add(view);
-            }
-        }
-
-        internal void SendItemSelected(View row) => ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(row.BindingContext, rows.IndexOf(row)));
+        internal void SendItemSelected(View row) => ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(row.BindingContext, Children.IndexOf(row)));
     }
 }
 

@@ -25,8 +25,12 @@ namespace Renvedor.Tests
             phone.Link("knee study");
             Assert.Contains("https://www.external-journal.example/knee-study", Launcher.Opened);
 
-            Thread.Sleep(7000);
-            phone.Do("scroll 400");
+            // The page follows scrolling once WebViewUtility has waited (about six seconds) for the document.
+            for (var y = 400; phone.Screen.Render().Contains("[heart") && y < 600; y += 2)
+            {
+                Thread.Sleep(100);
+                phone.Do("scroll " + y);
+            }
             Assert.DoesNotContain("[heart", phone.Screen.Render());
             phone.Do("scroll 300");
             Assert.Contains("[heart", phone.Screen.Render());
