@@ -157,12 +157,13 @@ namespace Xamarin.Forms
         }
     }
 
-    internal sealed class ElementCollection<T> : Collection<T> where T : Element
+    /// <summary>A list of the elements below an owner, which adopts each one added.</summary>
+    internal sealed class ElementCollection<T> : Collection<T>
     {
         private readonly Element owner;
         public ElementCollection(Element owner) { this.owner = owner; }
-        protected override void InsertItem(int index, T item) { base.InsertItem(index, item); owner.Adopt(item); }
-        protected override void SetItem(int index, T item) { base.SetItem(index, item); owner.Adopt(item); }
+        protected override void InsertItem(int index, T item) { base.InsertItem(index, item); owner.Adopt(item as Element); }
+        protected override void SetItem(int index, T item) { base.SetItem(index, item); owner.Adopt(item as Element); }
     }
 
     public class VisualElement : Element
@@ -189,24 +190,11 @@ namespace Xamarin.Forms
 
     public class View : VisualElement
     {
-        public View() { GestureRecognizers = new ElementCollection<Element>(this).AsGestures(); }
+        public View() { GestureRecognizers = new ElementCollection<IGestureRecognizer>(this); }
         public IList<IGestureRecognizer> GestureRecognizers { get; }
         public LayoutOptions HorizontalOptions { get; set; }
         public LayoutOptions VerticalOptions { get; set; }
-        internal override IEnumerable<Element> Kids => GestureRecognizers.Cast<Element>();
-    }
-
-    internal static class CollectionCast
-    {
-        /// <summary>Presents a collection of elements as a list of gesture recognizers, adopting what is added.</summary>
-        public static IList<IGestureRecognizer> AsGestures(this ElementCollection<Element> items) => new GestureList(items);
-
-        private sealed class GestureList : Collection<IGestureRecognizer>
-        {
-            private readonly ElementCollection<Element> items;
-            public GestureList(ElementCollection<Element> items) { this.items = items; }
-            protected override void InsertItem(int index, IGestureRecognizer item) { base.InsertItem(index, item); items.Insert(index, (Element)item); }
-        }
+        internal override IEnumerable<Element> Kids => GestureRecognizers.OfType<Element>();
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -307,7 +307,7 @@ namespace Xamarin.Forms
                 {
                     var kv = pair.Split('=', 2);
                     var query = type.GetCustomAttributes<QueryPropertyAttribute>().FirstOrDefault(q => q.QueryId == kv[0]);
-                    type.GetProperty(query?.Name ?? "-")?.SetValue(page, WebUtility.UrlDecode(kv.Length > 1 ? kv[1] : ""));
+                    if (query != null) type.GetProperty(query.Name).SetValue(page, WebUtility.UrlDecode(kv.Length > 1 ? kv[1] : ""));
                 }
                 Shown.SendDisappearing();
                 section.Stack.Add(page);
