@@ -34,7 +34,7 @@ namespace Renvedor.Tests
 
         public static void StartServer()
         {
-            server = Server.Program.Create("--urls", Url);
+            server = Server.Program.Create("--urls", Url, "--Logging:LogLevel:Default", "Warning");
             server.StartAsync().Wait();
         }
 
