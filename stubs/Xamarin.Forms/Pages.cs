@@ -358,7 +358,6 @@ namespace Xamarin.Forms
         {
             if (!queue.IsAddingCompleted) queue.TryAdd((d, state));
         }
-        public override void Send(SendOrPostCallback d, object state) => Invoke(() => { d(state); return 0; });
         public override SynchronizationContext CreateCopy() => this;
         public void Stop() => queue.CompleteAdding();
 
