@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Essentials: the device as this machine has it. An Android phone, physical,
-// with Internet unless a caller sets otherwise; iOS when RENVEDOR_PLATFORM=iOS or a caller sets it.
-// Launcher, Share and TextToSpeech record what they are given and report it as done.
+// with Internet unless RENVEDOR_NETWORK=None or a caller says otherwise; iOS when RENVEDOR_PLATFORM=iOS
+// or a caller sets it. Launcher, Share and TextToSpeech record what they are given and report it as done.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -15,7 +15,8 @@ namespace Xamarin.Essentials
 
     public static class Connectivity
     {
-        public static NetworkAccess NetworkAccess { get; set; } = NetworkAccess.Internet;
+        public static NetworkAccess NetworkAccess { get; set; } =
+            Environment.GetEnvironmentVariable("RENVEDOR_NETWORK") == "None" ? NetworkAccess.None : NetworkAccess.Internet;
     }
 
     public static class DeviceInfo
@@ -90,6 +91,7 @@ namespace Xamarin.Essentials
         {
             await Task.Delay(20 * Math.Max(1, text.Split(' ').Length), cancelToken);
             lock (Spoken) Spoken.Add((text, options?.Locale?.Id));
+            Console.Error.WriteLine($"[speech] {options?.Locale?.Id ?? "default voice"}: {text}");
         }
     }
 }

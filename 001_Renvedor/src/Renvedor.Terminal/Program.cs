@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Renvedor.Core.Analytics;
 using Renvedor.Services;
 using Xamarin.Forms;
@@ -22,6 +24,7 @@ namespace Renvedor.Terminal
             Forms.Init();
             DependencyService.Register<IDiagnosticService, DiagnosticService>();
             DependencyService.Register<IBaseUrlAccessor, BaseUrlAccessor>();
+            DependencyService.Register<IAnalyticsService, AnalyticsService>();
             return new App();
         }
     }
@@ -30,5 +33,16 @@ namespace Renvedor.Terminal
     public class BaseUrlAccessor : IBaseUrlAccessor
     {
         public string Get() => new Uri(AppContext.BaseDirectory).AbsoluteUri;
+    }
+
+    /// <summary>Stand-in for the platform's analytics provider: writes each call to standard error.</summary>
+    public class AnalyticsService : IAnalyticsService
+    {
+        public void LogEvent(string eventId) => Console.Error.WriteLine($"[analytics] {eventId}");
+        public void LogEvent(string eventId, string paramName, string value) => Console.Error.WriteLine($"[analytics] {eventId} {paramName}={value}");
+        public void LogEvent(string eventId, IDictionary<string, string> parameters) =>
+            Console.Error.WriteLine($"[analytics] {eventId} {string.Join(", ", parameters.Select(p => $"{p.Key}={p.Value}"))}");
+        public void SetUserId(string userId) => Console.Error.WriteLine($"[analytics] user id {userId}");
+        public void SetUserProperty(string value, string name) => Console.Error.WriteLine($"[analytics] user property {value}={name}");
     }
 }
