@@ -94,7 +94,8 @@ namespace Renvedor.Tests
         {
             var html = "<span class=\"mw-editsection\">edit</span><span class=\"mw-cite-backlink\">^</span><div id=\"jump-to-nav\"></div>"
                 + "<a href=\"/Knee_Pain\">knee</a><a href=\"https://other.example/x\">other</a><a href=\"/File:X.png\">file</a><a href=\"#Causes\">causes</a>"
-                + "<iframe src=\"//video.example/v\"></iframe><p align=\"left\">text</p>";
+                + "<iframe src=\"//video.example/v\"></iframe><p align=\"left\">text</p>"
+                + $"<img src=\"//{new Uri(Constants.WebsiteBaseUrl).Authority}/images/knee.png\">";
             var transformer = new ContentTransformer(diagnostics);
 
             var online = await transformer.Transform(html);
@@ -107,6 +108,7 @@ namespace Renvedor.Tests
             Assert.Contains("<a>file</a>", online);
             Assert.Contains("href=\"#Causes\"", online);
             Assert.Contains("src=\"https://video.example/v\"", online);
+            Assert.Contains("src=\"data:image/png;base64,", online);
 
             var offline = await transformer.Transform(html, true);
             Assert.Contains("style=\"display:none\"", offline);

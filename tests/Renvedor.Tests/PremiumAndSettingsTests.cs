@@ -42,6 +42,15 @@ namespace Renvedor.Tests
             Thread.Sleep(600);
             Assert.Equal(paused, Spoken().Count);
 
+            // Paused and resumed at once, before the stopped sentence's end is handled: one voice goes on, and a pause stops it.
+            phone.Do("tap play");
+            phone.WaitFor("[pause solid]");
+            phone.Screen.Loop.Invoke(() => phone.Do("tap pause") + phone.Do("tap play"));
+            phone.Do("tap pause");
+            paused = Spoken().Count;
+            Thread.Sleep(600);
+            Assert.Equal(paused, Spoken().Count);
+
             phone.Do("tap play");
             Thread.Sleep(6000);
             phone.WaitFor("[play solid]");
@@ -258,7 +267,24 @@ namespace Renvedor.Tests
 
             Connectivity.NetworkAccess = NetworkAccess.None;
             phone.Do("tap FAQs");
-            phone.WaitFor("| Frequently asked questions");
+            Assert.Contains("== FAQs ==", phone.WaitFor("| Frequently asked questions"));
+            phone.Do("back");
+
+            Connectivity.NetworkAccess = NetworkAccess.Internet;
+            Services.StopServer();
+            try
+            {
+                phone.Do("tap Terms of use");
+                phone.WaitFor("Error getting content, try again later.");
+                phone.Do("answer OK");
+            }
+            finally
+            {
+                Services.StartServer();
+            }
+            phone.WaitFor("Privacy policy");
+            phone.Do("tap Terms of use");
+            Assert.Contains("== Terms of use ==", phone.WaitFor("do not replace a clinician"));
         }
 
         [Fact]

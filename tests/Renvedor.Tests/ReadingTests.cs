@@ -166,9 +166,12 @@ namespace Renvedor.Tests
             Assert.True(screen.IndexOf("Knee Anatomy") < screen.IndexOf("Knee Pain"));
             Assert.Contains(DateTime.UtcNow.ToString("d"), screen);
 
-            phone.Do("type anat");
+            phone.Do("type pain");
             Thread.Sleep(1000);
-            Assert.DoesNotContain("Knee Pain", phone.Screen.Render());
+            Assert.DoesNotContain("Knee Anatomy", phone.Screen.Render());
+            phone.Do("type ");
+            screen = phone.WaitFor("Knee Anatomy");
+            Assert.True(screen.IndexOf("Knee Anatomy") < screen.IndexOf("Knee Pain"));
             phone.Do("type zzz");
             phone.WaitFor("No viewed articles match the search term you entered.");
             phone.Do("type ");

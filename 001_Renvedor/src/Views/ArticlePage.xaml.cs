@@ -218,6 +218,7 @@ namespace Renvedor.Views
 
                 if (webView != null)
                 {
+                    webView.ScrollPositionUpdated -= WebView_ScrollPositionUpdated;
                     webView.ScrollPositionUpdated += WebView_ScrollPositionUpdated;
                 }
             });

@@ -624,11 +624,12 @@ namespace Renvedor.Core.Content
             // No point making an API request if there's no Internet connection
 
             var existingFileContent = fileService.ReadFile(cacheFileName);
+            CachedPayload<ArticleOfTheDay[]> cache = null;
             if (!string.IsNullOrEmpty(existingFileContent))
             {
                 try
                 {
-                    var cache = JsonSerializer.Deserialize<CachedPayload<ArticleOfTheDay[]>>(existingFileContent);
+                    cache = JsonSerializer.Deserialize<CachedPayload<ArticleOfTheDay[]>>(existingFileContent);
                     if (cache.ExpiryTime > DateTime.Now || !isOnline)
                     {
                         return cache.CachedItem;
@@ -642,7 +643,6 @@ namespace Renvedor.Core.Content
                         { "cacheFileName", cacheFileName },
                         { "isOnline", isOnline.ToString() }
                     });
-                    return UpdateCache(Array.Empty<Payloads.ArticleOfTheDayResponse>());
                 }
             }
 
@@ -680,7 +680,7 @@ namespace Renvedor.Core.Content
                                 { "isOnline", isOnline.ToString() }
                             });
                         }
-                        return UpdateCache(Array.Empty<Payloads.ArticleOfTheDayResponse>());
+                        return cache?.CachedItem ?? UpdateCache(Array.Empty<Payloads.ArticleOfTheDayResponse>());
                     }
                 }
             }

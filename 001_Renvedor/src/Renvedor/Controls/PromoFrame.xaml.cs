@@ -134,6 +134,7 @@ namespace Renvedor.Controls
 
         private void RequestClose()
         {
+            ThemeEvents.ThemeChanged -= this.ThemeEvents_ThemeChanged;
             this.CloseRequested?.Invoke(this, EventArgs.Empty);
         }
     }

@@ -100,7 +100,7 @@ namespace Renvedor.ViewModels
 
             foreach (var fav in addedEntries)
             {
-                HistoryEntries.Add(fav);
+                HistoryEntries.Insert(history.TakeWhile(n => n.VisitTime != fav.VisitTime).Count(), fav);
             }
         }
     }

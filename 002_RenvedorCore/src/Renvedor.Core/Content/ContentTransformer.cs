@@ -52,15 +52,19 @@ namespace Renvedor.Core.Content
                     // Skip empty and inline images
                     if (!string.IsNullOrEmpty(srcAttribute) && !srcAttribute.Contains("data:image/"))
                     {
-                        // Make relative urls absolute
-                        if (!srcAttribute.StartsWith("http"))
+                        // Make relative urls absolute; protocol-relative ones take the site's scheme
+                        if (srcAttribute.StartsWith("//"))
+                        {
+                            srcAttribute = new Uri(BaseUrl).Scheme + ":" + srcAttribute;
+                        }
+                        else if (!srcAttribute.StartsWith("http"))
                         {
                             srcAttribute = BaseUrl + srcAttribute.TrimStart('/');
                         }
 
                         try
                         {
-                            srcAttribute = await ConvertImageToDataUrl(httpClient, srcAttribute);
+                            srcAttribute = await ConvertImageToDataUrl(httpClient, srcAttribute) ?? srcAttribute;
                         }
                         catch (Exception ex)
                         {
@@ -131,15 +135,15 @@ namespace Renvedor.Core.Content
         /// </summary>
         private async Task<string> ConvertImageToDataUrl(HttpClient client, string url)
         {
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
-            HttpResponseMessage response = await client.SendAsync(request);
+            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
+            using HttpResponseMessage response = await client.SendAsync(request);
 
             if (!response.IsSuccessStatusCode)
             {
                 return null;
             }
 
-            Stream imageStream = await response.Content.ReadAsStreamAsync();
+            using Stream imageStream = await response.Content.ReadAsStreamAsync();
             using (MemoryStream ms = new MemoryStream())
             {
                 imageStream.CopyTo(ms);
@@ -174,8 +178,12 @@ namespace Renvedor.Core.Content
                     }
                     else if (!href.StartsWith("http://navigate.html"))
                     {
-                        // Make all links absolute
-                        if (!href.StartsWith("http"))
+                        // Make all links absolute; protocol-relative ones take the site's scheme, other schemes stay
+                        if (href.StartsWith("//"))
+                        {
+                            href = new Uri(BaseUrl).Scheme + ":" + href;
+                        }
+                        else if (!Regex.IsMatch(href, "^[a-zA-Z][a-zA-Z0-9+.-]*:"))
                         {
                             href = BaseUrl + href.TrimStart('/');
                         }

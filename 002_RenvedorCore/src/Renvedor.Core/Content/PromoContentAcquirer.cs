@@ -21,7 +21,7 @@ namespace Renvedor.Core.Content
         public async Task<string> GetPromoHtml(string articleId)
         {
             // Load from API
-            var url = $"{Constants.ApiBaseUrl}/promo.php?articleUrl={articleId}";
+            var url = $"{Constants.ApiBaseUrl}/promo.php?articleUrl={Uri.EscapeDataString(articleId)}";
             using var message = new HttpRequestMessage(HttpMethod.Get, url);
 
             try

@@ -30,9 +30,15 @@ namespace Renvedor.Features
         
         public void SetSpeakableText(string text)
         {
-            this._readQueue.Clear();
+            var readQueue = text.Split('.').Select(s => s + ".").ToList();
 
-            this._readQueue = text.Split('.').Select(s => s + ".").ToList();
+            if (!readQueue.SequenceEqual(this._readQueue))
+            {
+                this._readPosition = 0;
+            }
+
+            this._readQueue.Clear();
+            this._readQueue = readQueue;
         }
 
         public async Task PlayPause()
@@ -104,8 +110,8 @@ namespace Renvedor.Features
 
             var speakableText = this._readQueue[this._readPosition];
 
-            this._readCancellationTokenSource = new CancellationTokenSource();
-            TextToSpeech.SpeakAsync(speakableText, this._speechOptions, this._readCancellationTokenSource.Token)
+            var readCancellationTokenSource = this._readCancellationTokenSource = new CancellationTokenSource();
+            TextToSpeech.SpeakAsync(speakableText, this._speechOptions, readCancellationTokenSource.Token)
                 .ContinueWith(t =>
                 {
                     if (t.IsFaulted)
@@ -123,7 +129,7 @@ namespace Renvedor.Features
                         return;
                     }
 
-                    if (this._readCancellationTokenSource.IsCancellationRequested)
+                    if (readCancellationTokenSource.IsCancellationRequested)
                     {
                         return;
                     }

@@ -49,7 +49,7 @@ namespace Renvedor.Features
         {
             if (Application.Current.Properties.ContainsKey(ArticleReaderVoice))
             {
-                return (string)Application.Current.Properties[ArticleReaderVoice];
+                return (string)Application.Current.Properties[ArticleReaderVoice] ?? DefaultVoiceName;
             }
 
             return DefaultVoiceName;

@@ -42,6 +42,10 @@ namespace Renvedor.Views
 
                 html = await GetHtml(isDarkTheme);
             }
+            else
+            {
+                Title = cache[ContentType + "_Title"];
+            }
 
             if (string.IsNullOrEmpty(html))
             {
@@ -49,6 +53,7 @@ namespace Renvedor.Views
             }
 
             cache.TryAdd(cacheKey, html);
+            cache.TryAdd(ContentType + "_Title", Title);
 
             var baseUrl = DependencyService.Get<IBaseUrlAccessor>();
 
@@ -81,7 +86,7 @@ namespace Renvedor.Views
                 Title = "FAQs";
             }
 
-            return TransformContent(html, isDarkTheme);
+            return html == null ? null : TransformContent(html, isDarkTheme);
         }
 
         private async void WebView_Navigating(object sender, WebNavigatingEventArgs e)

@@ -30,7 +30,6 @@ namespace Renvedor.Views
         public NavigationList()
         {
             InitializeComponent();
-            ThemeEvents.ThemeChanged += ThemeEvents_ThemeChanged;
 
             _diagnosticService = DependencyService.Get<IDiagnosticService>();
             _searchService = new SearchService(new Utilities.ApplicationPropertiesCacheProvider(), _diagnosticService);
@@ -68,6 +67,7 @@ namespace Renvedor.Views
         {
             base.OnAppearing();
             SetImageCircleSource(ThemeHelper.IsDarkThemeEnabled());
+            ThemeEvents.ThemeChanged += ThemeEvents_ThemeChanged;
 
             if (!string.IsNullOrEmpty(SubCategory))
             {
@@ -85,6 +85,12 @@ namespace Renvedor.Views
             }
 
             _viewModel.IsBusy = false;
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            ThemeEvents.ThemeChanged -= ThemeEvents_ThemeChanged;
         }
 
         private void SetImageCircleSource(bool darkThemeEnabled)
