@@ -20,6 +20,9 @@ namespace Renvedor.Core.Content
         
         private static readonly string BaseUrl = Constants.WebsiteBaseUrl;
 
+        // Protocol-relative addresses (//host/...) take the site's own scheme
+        private static readonly string BaseUrlScheme = new Uri(BaseUrl).Scheme + ":";
+
         public ContentTransformer(IDiagnosticService diagnosticService)
         {
             this.diagnosticService = diagnosticService;
@@ -55,7 +58,7 @@ namespace Renvedor.Core.Content
                         // Make relative urls absolute; protocol-relative ones take the site's scheme
                         if (srcAttribute.StartsWith("//"))
                         {
-                            srcAttribute = new Uri(BaseUrl).Scheme + ":" + srcAttribute;
+                            srcAttribute = BaseUrlScheme + srcAttribute;
                         }
                         else if (!srcAttribute.StartsWith("http"))
                         {
@@ -181,7 +184,7 @@ namespace Renvedor.Core.Content
                         // Make all links absolute; protocol-relative ones take the site's scheme, other schemes stay
                         if (href.StartsWith("//"))
                         {
-                            href = new Uri(BaseUrl).Scheme + ":" + href;
+                            href = BaseUrlScheme + href;
                         }
                         else if (!Regex.IsMatch(href, "^[a-zA-Z][a-zA-Z0-9+.-]*:"))
                         {
