@@ -206,9 +206,9 @@ namespace Renvedor.Core.Content
         private async Task ProcessIFrames(IHtmlDocument document, bool isOffline)
         {
             // Process IFrames
-            foreach (var linkElement in document.QuerySelectorAll("iframe"))
+            foreach (var iframeElement in document.QuerySelectorAll("iframe"))
             {
-                string src = linkElement.GetAttribute("src");
+                string src = iframeElement.GetAttribute("src");
 
                 if (!string.IsNullOrEmpty(src))
                 {
@@ -217,8 +217,8 @@ namespace Renvedor.Core.Content
                         var offlineMessageElem = document.CreateElement("p");
                         offlineMessageElem.SetAttribute("class", "offline-content-msg");
                         offlineMessageElem.InnerHtml = "Missing content only available with an internet connection.";
-                        linkElement.InsertAfter(offlineMessageElem);
-                        linkElement.SetAttribute("style", "display:none");
+                        iframeElement.InsertAfter(offlineMessageElem);
+                        iframeElement.SetAttribute("style", "display:none");
                     }
                     else if (!src.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                     {
@@ -231,7 +231,7 @@ namespace Renvedor.Core.Content
                             src = BaseUrl + src.TrimStart('/');
                         }
 
-                        linkElement.SetAttribute("src", src);
+                        iframeElement.SetAttribute("src", src);
                     }
                 }
             }

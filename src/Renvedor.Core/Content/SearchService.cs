@@ -123,11 +123,11 @@ namespace Renvedor.Core.Content
                             var partNameComponents = part.Name.Split('-');
                             if (partNameComponents.Length > 1)
                             {
-                                string subName = partNameComponents[0];
+                                string prefix = partNameComponents[0];
                                 string suffix = string.Join("-", partNameComponents.Skip(1)).Trim();
 
                                 // Only if the prefix is the area name
-                                if (subName.Trim() == area.Name)
+                                if (prefix.Trim() == area.Name)
                                 {
                                     partName = suffix;
                                 }
@@ -140,20 +140,20 @@ namespace Renvedor.Core.Content
 
                             foreach (JsonProperty page in part.Value.EnumerateObject())
                             {
-                                string title = null;
+                                string pageUrl = null;
 
                                 foreach (JsonProperty property in page.Value.EnumerateObject())
                                 {
                                     if (property.Name == "url")
                                     {
-                                        title = property.Value.GetString();
+                                        pageUrl = property.Value.GetString();
                                     }
                                 }
 
                                 parts[area.Name][partName].Add(new NavigationListItem()
                                 {
                                     Title = page.Name,
-                                    Url = title
+                                    Url = pageUrl
                                 });
                             }
                         }

@@ -100,7 +100,7 @@ namespace Renvedor.ViewModels
             return targetUrl;
         }
 
-        public async Task HandleWebViewScrollPositionUpdted(Core.Controls.Events.ScrollPositionUpdatedEventArgs scrollPosition, Grid qrWrap, ContentView articleControls)
+        public async Task HandleWebViewScrollPositionUpdated(Core.Controls.Events.ScrollPositionUpdatedEventArgs scrollPosition, Grid qrWrap, ContentView articleControls)
         {
             if (!handleWebViewScrollEvents || IsBusy)
             {
@@ -109,18 +109,18 @@ namespace Renvedor.ViewModels
 
             handleWebViewScrollEvents = false;
 
-            var visilityResult = qrWrap.IsVisible || _articleReader.IsPlaying
+            var visibilityResult = qrWrap.IsVisible || _articleReader.IsPlaying
                 ? Core.Display.VisibilityResult.Visible
                 : Core.Display.ScrollArticleControlsVisibilityHelper.ShouldDisplayArticleControls(scrollPosition.X, scrollPosition.Y, scrollPosition.OffsetY);
 
-            if (visilityResult == Core.Display.VisibilityResult.Visible)
+            if (visibilityResult == Core.Display.VisibilityResult.Visible)
             {
                 if (articleControls.TranslationY < 0)
                 {
                     await articleControls.TranslateTo(0, 0);
                 }
             }
-            else if (visilityResult == Core.Display.VisibilityResult.Hidden)
+            else if (visibilityResult == Core.Display.VisibilityResult.Hidden)
             {
                 var h = 0 - articleControls.Height;
 

@@ -93,14 +93,14 @@ namespace Renvedor.ViewModels
             var discardedEntries = HistoryEntries.Where(h => !history.Any(n => n.VisitTime == h.VisitTime)).ToList();
             var addedEntries = history.Where(n => !HistoryEntries.Any(h => h.VisitTime == n.VisitTime)).ToList();
 
-            foreach (var fav in discardedEntries)
+            foreach (var entry in discardedEntries)
             {
-                HistoryEntries.Remove(fav);
+                HistoryEntries.Remove(entry);
             }
 
-            foreach (var fav in addedEntries)
+            foreach (var entry in addedEntries)
             {
-                HistoryEntries.Insert(history.TakeWhile(n => n.VisitTime != fav.VisitTime).Count(), fav);
+                HistoryEntries.Insert(history.TakeWhile(n => n.VisitTime != entry.VisitTime).Count(), entry);
             }
         }
     }

@@ -343,8 +343,8 @@ namespace Renvedor.Views
 
         private async Task ToggleQRDisplay(bool visible, bool immediate = false)
         {
-            var widthOfLongestChild = ArticleControls.Height;
-            var translateToY = visible ? widthOfLongestChild : widthOfLongestChild - QRWrap.Height;
+            var articleControlsHeight = ArticleControls.Height;
+            var translateToY = visible ? articleControlsHeight : articleControlsHeight - QRWrap.Height;
 
             if (visible)
             {
@@ -385,7 +385,7 @@ namespace Renvedor.Views
 
         private async void WebView_ScrollPositionUpdated(object sender, ScrollPositionUpdatedEventArgs e)
         {
-            await viewModel.HandleWebViewScrollPositionUpdted(e, QRWrap, ArticleControls);
+            await viewModel.HandleWebViewScrollPositionUpdated(e, QRWrap, ArticleControls);
         }
 
         class PreviousLoadState

@@ -55,9 +55,9 @@ namespace Renvedor.Views
             cache.TryAdd(cacheKey, html);
             cache.TryAdd(ContentType + "_Title", Title);
 
-            var baseUrl = DependencyService.Get<IBaseUrlAccessor>();
+            var baseUrlAccessor = DependencyService.Get<IBaseUrlAccessor>();
 
-            WebView.Source = new HtmlWebViewSource { BaseUrl = baseUrl.Get(), Html = html };
+            WebView.Source = new HtmlWebViewSource { BaseUrl = baseUrlAccessor.Get(), Html = html };
 
             WebView.IsVisible = true;
             ActivityIndicator.IsVisible = false;

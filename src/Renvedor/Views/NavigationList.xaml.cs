@@ -116,13 +116,13 @@ namespace Renvedor.Views
             {
                 return null;
             }
-            var params2 = bodyParts[categoryName];
+            var subCategories = bodyParts[categoryName];
 
-            if (!params2.ContainsKey(subCategoryName))
+            if (!subCategories.ContainsKey(subCategoryName))
             {
                 return null;
             }
-            return params2[subCategoryName];
+            return subCategories[subCategoryName];
         }
 
         private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)

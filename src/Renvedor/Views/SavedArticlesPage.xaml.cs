@@ -86,8 +86,8 @@ namespace Renvedor.Views
             Task.Delay(TimeSpan.FromMilliseconds(500), _searchBarTextChangedCancellationTokenSource.Token)
                 .ContinueWith(t =>
                 {
-                    var enhancedSearchBarArgs = (Entry)sender;
-                    _viewModel.Search(enhancedSearchBarArgs.Text, App.FavouriteService.Get());
+                    var searchBar = (Entry)sender;
+                    _viewModel.Search(searchBar.Text, App.FavouriteService.Get());
                 }, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
@@ -112,16 +112,16 @@ namespace Renvedor.Views
         private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
             // get the article
-            FavouriteArticleViewModel fve = (FavouriteArticleViewModel)BindingUtility.GetTapGestureCommandParameterFromView(sender);
+            FavouriteArticleViewModel favouriteViewModel = (FavouriteArticleViewModel)BindingUtility.GetTapGestureCommandParameterFromView(sender);
 
             // read-only articles cannot be viewed
-            if (fve.IsReadOnly)
+            if (favouriteViewModel.IsReadOnly)
             {
                 return;
             }
 
             // get the favourite article
-            FavouriteArticle article = fve.FavouriteArticle;
+            FavouriteArticle article = favouriteViewModel.FavouriteArticle;
 
             // this article will get up-to-date data here
             var updatedArticle = App.FavouriteService.Get(article.Id);

@@ -86,8 +86,8 @@ namespace Renvedor.Views
             Task.Delay(TimeSpan.FromMilliseconds(500), _searchBarTextChangedCancellationTokenSource.Token)
                 .ContinueWith(async (task) =>
                 {
-                    var searchViewTextChangedEvent = (Entry)sender;
-                    await PerformSearch(searchViewTextChangedEvent.Text);
+                    var searchBar = (Entry)sender;
+                    await PerformSearch(searchBar.Text);
                 }, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion,
                     TaskScheduler.FromCurrentSynchronizationContext());
         }
@@ -122,11 +122,11 @@ namespace Renvedor.Views
 
         async void ListItemSelected(object sender, EventArgs e)
         {
-            var uri = (NavigationListItem)BindingUtility.GetTapGestureCommandParameterFromView(sender);
+            var navigationListItem = (NavigationListItem)BindingUtility.GetTapGestureCommandParameterFromView(sender);
 
-            if (uri?.Url != null)
+            if (navigationListItem?.Url != null)
             {
-                await NavigationUtility.NavigateToArticle(uri?.Url);
+                await NavigationUtility.NavigateToArticle(navigationListItem.Url);
             }
         }
     }
