@@ -787,8 +787,7 @@ namespace Renvedor.Core.Content
 
         private async Task<Payloads.ArticleResponse> GetArticleFromApi(string id)
         {
-            var oldId = id;
-            id = StringUtils.StripDomainFromArticleUrl(oldId);
+            id = StringUtils.StripDomainFromArticleUrl(id);
             id = Uri.EscapeDataString(id);
             var url = $"{Constants.WikiMediaBaseUrl}/?action=parse&format=json&page={id}";
 

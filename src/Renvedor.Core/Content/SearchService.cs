@@ -27,8 +27,7 @@ namespace Renvedor.Core.Content
         public async Task<SearchResponse> Search(string term, int limit = 50, int offset = 0)
         {
             term = HttpUtility.UrlEncode(term);
-            string baseUrl = Constants.WikiMediaBaseUrl;
-            string url = $"{baseUrl}?action=query&list=search&srsearch={term}&srlimit={limit}&sroffset={offset}&format=json";
+            string url = $"{Constants.WikiMediaBaseUrl}?action=query&list=search&srsearch={term}&srlimit={limit}&sroffset={offset}&format=json";
             using var message = new HttpRequestMessage(HttpMethod.Get, url);
 
             try

@@ -29,9 +29,8 @@ namespace Renvedor.Utilities
 
         private static async Task Set(Guid guid)
         {
-            string value = guid.ToString();
-            Application.Current.Properties[key] = value;
-            await Xamarin.Forms.Application.Current.SavePropertiesAsync();
+            Application.Current.Properties[key] = guid.ToString();
+            await Application.Current.SavePropertiesAsync();
         }
     }
 }

@@ -57,8 +57,7 @@ namespace Renvedor.ViewModels
             _articleId = articleId;
             var article = await _contentAcquirer.GetArticle(articleId, isOnline);
             Title = article.Title;
-            var articleHtml = await _contentTransformer.Transform(article.Html, !isOnline);
-            return articleHtml;
+            return await _contentTransformer.Transform(article.Html, !isOnline);
         }
 
         public async Task<string> HandleWebViewNavigating(WebNavigatingEventArgs args, Page page)

@@ -65,7 +65,7 @@ namespace Renvedor.Views
 
         private async Task<string> GetHtml(bool isDarkTheme)
         {
-            var html = (string)null;
+            string html = null;
 
             if (ContentType == "Terms")
             {

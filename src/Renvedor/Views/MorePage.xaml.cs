@@ -17,7 +17,7 @@ namespace Renvedor.Views
 
             _inAppPurchaseService = new InAppPurchaseService();
 
-            Renvedor.Eventing.SubscriptionEvents.SubscriptionChanged += SubscriptionEvents_SubscriptionChanged;
+            SubscriptionEvents.SubscriptionChanged += SubscriptionEvents_SubscriptionChanged;
         }
 
         private void SubscriptionEvents_SubscriptionChanged(SubscriptionChangedEventArgs e)

@@ -32,7 +32,7 @@ namespace Renvedor.Views
             InitializeComponent();
 
             _diagnosticService = DependencyService.Get<IDiagnosticService>();
-            _searchService = new SearchService(new Utilities.ApplicationPropertiesCacheProvider(), _diagnosticService);
+            _searchService = new SearchService(new ApplicationPropertiesCacheProvider(), _diagnosticService);
 
             _viewModel = new NavigationListViewModel { IsBusy = true };
             BindingContext = _viewModel;

@@ -63,7 +63,7 @@ namespace Renvedor.Features
             }
 
             Application.Current.Properties[ArticleReaderVoice] = voice;
-            await Xamarin.Forms.Application.Current.SavePropertiesAsync();
+            await Application.Current.SavePropertiesAsync();
         }
 
         public async Task<Locale> GetLocaleFromVoice(string voice)
