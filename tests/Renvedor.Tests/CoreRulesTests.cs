@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Renvedor.Tests
 {
-    /// <summary>The rules of Renvedor.Core that the jobs rest on.</summary>
+    /// <summary>The rules of Renvedor.Core that the app rests on.</summary>
     public class CoreRulesTests
     {
         private readonly MemoryFiles files = new MemoryFiles();

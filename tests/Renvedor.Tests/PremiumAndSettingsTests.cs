@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Renvedor.Tests
 {
-    /// <summary>J8 read aloud, J9 share and QR code, J10 premium, J11 promos and newsletter, J12 settings, J13 external pages, J14 back button.</summary>
+    /// <summary>Read aloud, share and QR code, premium, promos and newsletter, settings, external pages, the back button.</summary>
     public class PremiumAndSettingsTests
     {
         private static void Subscribe(Phone phone, string productId = "full_access_monthly_auto_renewal")
@@ -29,7 +29,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J8_read_aloud_speaks_the_text_without_references_and_pauses_on_tap_and_on_leaving()
+        public void read_aloud_speaks_the_text_without_references_and_pauses_on_tap_and_on_leaving()
         {
             using var phone = new Phone();
             phone.OpenBySearch("knee", "Knee Pain");
@@ -71,7 +71,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J9_share_and_QR_code_need_premium()
+        public void share_and_QR_code_need_premium()
         {
             using var phone = new Phone();
             var url = Services.Url + "/Knee_Pain";
@@ -98,7 +98,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J10_premium_page_offers_the_subscription_and_a_bought_one_lifts_the_limits()
+        public void premium_page_offers_the_subscription_and_a_bought_one_lifts_the_limits()
         {
             using var phone = new Phone();
             phone.Do("tab More");
@@ -130,7 +130,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J11_promos_alternate_newsletter_and_html_after_twenty_views()
+        public void promos_alternate_newsletter_and_html_after_twenty_views()
         {
             var taken = $"taken{Guid.NewGuid():N}@mail.example";
             new HttpClient().PostAsync(Services.Url + "/app-api/subscribe.php", new FormUrlEncodedContent(new Dictionary<string, string> { { "email", taken } })).Wait();
@@ -177,7 +177,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J11_not_now_closes_the_newsletter_prompt_and_subscribers_see_no_promo()
+        public void not_now_closes_the_newsletter_prompt_and_subscribers_see_no_promo()
         {
             using var phone = new Phone();
             phone.OpenBySearch("knee", "Knee Pain");
@@ -205,7 +205,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J12_dark_mode_swaps_the_theme_and_outlives_a_restart()
+        public void dark_mode_swaps_the_theme_and_outlives_a_restart()
         {
             using var phone = new Phone();
             phone.Do("tab More");
@@ -223,7 +223,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J12_on_iOS_with_premium_a_chosen_voice_reads()
+        public void on_iOS_with_premium_a_chosen_voice_reads()
         {
             using var phone = new Phone();
             DeviceInfo.Platform = DevicePlatform.iOS;
@@ -248,7 +248,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J13_external_pages_show_the_portal_content_and_need_internet()
+        public void external_pages_show_the_portal_content_and_need_internet()
         {
             using var phone = new Phone();
             phone.Do("tab More");
@@ -288,7 +288,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J14_android_back_returns_to_the_tab_shown_before()
+        public void android_back_returns_to_the_tab_shown_before()
         {
             using var phone = new Phone();
             phone.Do("tab Saved");

@@ -9,11 +9,11 @@ using Xunit;
 
 namespace Renvedor.Tests
 {
-    /// <summary>J4 reading an article, J5 article of the day, J6 saved articles, J7 history.</summary>
+    /// <summary>Reading an article, the article of the day, saved articles, history.</summary>
     public class ReadingTests
     {
         [Fact]
-        public void J4_an_article_shows_transformed_follows_links_and_reports_not_found_error_and_offline()
+        public void an_article_shows_transformed_follows_links_and_reports_not_found_error_and_offline()
         {
             using var phone = new Phone();
             var screen = phone.OpenBySearch("knee", "Knee Pain");
@@ -60,7 +60,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J5_article_of_the_day_opens_todays_article_from_a_cached_list()
+        public void article_of_the_day_opens_todays_article_from_a_cached_list()
         {
             var days = JsonDocument.Parse(new HttpClient().GetStringAsync(Services.Url + "/app-api/article-of-the-day.json").Result);
             var today = days.RootElement.EnumerateArray().First(d => d.GetProperty("date").GetString() == DateTime.Now.ToString("dd/MM/yyyy"));
@@ -86,7 +86,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J6_saving_is_limited_to_three_without_premium_and_saved_articles_are_listed_searched_deleted_and_read_offline()
+        public void saving_is_limited_to_three_without_premium_and_saved_articles_are_listed_searched_deleted_and_read_offline()
         {
             using var phone = new Phone();
             phone.OpenBySearch("knee", "Knee Pain");
@@ -139,7 +139,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J6_saved_articles_past_three_are_read_only_without_premium()
+        public void saved_articles_past_three_are_read_only_without_premium()
         {
             using var phone = new Phone();
             var favourites = new[] { "Back", "Hip", "Knee", "Shoulder" }.Select(t => new { title = t, id = Services.Url + "/" + t });
@@ -154,7 +154,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J7_history_lists_views_newest_first_across_starts_searches_deletes_and_opens()
+        public void history_lists_views_newest_first_across_starts_searches_deletes_and_opens()
         {
             using var phone = new Phone();
             phone.OpenBySearch("knee", "Knee Pain");

@@ -4,11 +4,11 @@ using Xunit;
 
 namespace Renvedor.Tests
 {
-    /// <summary>J1 start and onboarding, J2 search, J3 body areas.</summary>
+    /// <summary>Start and onboarding, search, body areas.</summary>
     public class StartAndBrowseTests
     {
         [Fact]
-        public void J1_onboarding_shows_the_server_cards_and_the_tabs_follow_from_then_on()
+        public void onboarding_shows_the_server_cards_and_the_tabs_follow_from_then_on()
         {
             using var phone = new Phone(onboarded: false);
             phone.WaitFor("Read the wiki");
@@ -24,7 +24,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J1_offline_onboarding_shows_the_built_in_cards()
+        public void offline_onboarding_shows_the_built_in_cards()
         {
             Connectivity.NetworkAccess = NetworkAccess.None;
             using var phone = new Phone(onboarded: false);
@@ -36,7 +36,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J2_search_lists_matches_clears_short_terms_and_reports_no_match_and_errors()
+        public void search_lists_matches_clears_short_terms_and_reports_no_match_and_errors()
         {
             using var phone = new Phone();
             phone.Do("type knee");
@@ -68,7 +68,7 @@ namespace Renvedor.Tests
         }
 
         [Fact]
-        public void J3_body_area_opens_its_parts_then_articles_and_retries_a_failed_menu()
+        public void body_area_opens_its_parts_then_articles_and_retries_a_failed_menu()
         {
             Services.StopServer();
             using var phone = new Phone();
